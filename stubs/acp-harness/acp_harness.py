@@ -10,6 +10,11 @@ pet's `say` tool with a reply made from the prompt's words, then ends the turn.
 
 Prompt text containing "[wait]" keeps the turn open until session/cancel arrives.
 Environment: ACP_STUB_AUTH=1 demands authenticate before session/new;
+ACP_STUB_AUTH=terminal instead lists one sign-in method of type "terminal" (args ["--login"], env
+ACP_STUB_LOGIN=1): started with those args and that variable, as the client's terminal does, it
+signs in by leaving the file .acp-stub-login in its working directory (the workspace) and exits 0;
+started again as `opencode acp`, it finds that file and answers session/new, and without it
+session/new answers "Authentication required";
 ACP_STUB_MODE=plain makes it a program that does not speak ACP at all.
 Run it as `opencode acp` through commands/opencode (put stubs/acp-harness/commands on PATH).
 """
@@ -25,13 +30,23 @@ sys.stdout.reconfigure(encoding="utf-8")
 if os.environ.get("ACP_STUB_MODE") == "plain":
     print("stub: this program does not speak ACP")
     sys.exit(2)
+MARKER = ".acp-stub-login"
+AUTH = os.environ.get("ACP_STUB_AUTH")
+if "--login" in sys.argv:
+    if os.environ.get("ACP_STUB_LOGIN") != "1":
+        print("stub: sign-in needs ACP_STUB_LOGIN=1 from the sign-in method")
+        sys.exit(1)
+    with open(MARKER, "w", encoding="utf-8") as marker:
+        marker.write("signed in\n")
+    print("stub: signed in")
+    sys.exit(0)
 
 OPTIONS = {
     "model": ("模型", "model", ["stub-small", "stub-large"]),
     "mode": ("权限模式", "mode", ["ask", "auto"]),
 }
 sessions = {}
-authenticated = os.environ.get("ACP_STUB_AUTH") != "1"
+authenticated = AUTH not in ("1", "terminal") or (AUTH == "terminal" and os.path.exists(MARKER))
 next_id = [0]
 
 
@@ -150,8 +165,9 @@ def handle(message):
     global authenticated
     method, params, request_id = message.get("method"), message.get("params") or {}, message.get("id")
     if method == "initialize":
-        methods = [] if os.environ.get("ACP_STUB_AUTH") != "1" else [
-            {"id": "stub-login", "name": "Stub 登录", "description": "stand-in sign-in"}]
+        methods = [{"id": "stub-login", "name": "Stub 登录", "description": "stand-in sign-in"}] if AUTH == "1" else [
+            {"id": "stub-terminal", "name": "终端登录", "description": "stand-in sign-in in a terminal", "type": "terminal",
+             "args": ["--login"], "env": [{"name": "ACP_STUB_LOGIN", "value": "1"}]}] if AUTH == "terminal" else []
         send({"id": request_id, "result": {"protocolVersion": 1, "authMethods": methods,
               "agentInfo": {"name": "acp-harness-stub", "version": "0.1.0"},
               "agentCapabilities": {"loadSession": False, "promptCapabilities": {"image": True}}}})

@@ -152,9 +152,27 @@ public sealed class AgentCoordinatorTests : IDisposable
         Assert.True(agent.ConsoleSupported);
         Assert.False(agent.ConsoleAuthenticated);
         Assert.Contains("认证已取消", agent.LastError);
+        // The page's later probes do not ask again; 重新连接 does.
+        await agent.ProbeCurrentAsync();
+        Assert.Single(asked);
 
         answer = r => r.Kind == "authentication" ? "stub-login" : "allow-once";
         await agent.RestartAsync();
+        Assert.True(agent.Connected, agent.LastError);
+        Assert.True(agent.ConsoleAuthenticated);
+    }
+
+    [Fact]
+    public async Task Connect_TerminalSignIn_RunsTheLoginInATerminal_AndTheRestartedHarnessConnects()
+    {
+        // The method's args and env reach the stand-in through xterm on $DISPLAY; it signs in by
+        // leaving its marker in the workspace, and the harness started again finds it.
+        Environment.SetEnvironmentVariable("ACP_STUB_AUTH", "terminal");
+        answer = r => r.Kind == "authentication" ? "stub-terminal" : "allow-once";
+        var agent = await Agent();
+
+        Assert.Equal("stub-terminal", Assert.Single(Assert.Single(asked).Options).Id);
+        Assert.True(File.Exists(Path.Combine(folder, "workspace", ".acp-stub-login")));
         Assert.True(agent.Connected, agent.LastError);
         Assert.True(agent.ConsoleAuthenticated);
     }

@@ -5,7 +5,7 @@ using FenneVel.Windows;
 
 namespace FenneVel.Tests;
 
-/// <summary>Test classes marked [Collection("Pet")] share one live pet (see /work/coord/PET_TESTS.md).</summary>
+/// <summary>Test classes marked [Collection("Pet")] share one live pet.</summary>
 [CollectionDefinition("Pet")]
 public sealed class PetCollection : ICollectionFixture<PetFixture>;
 
