@@ -32,6 +32,11 @@ if os.environ.get("ACP_STUB_MODE") == "plain":
     sys.exit(2)
 MARKER = ".acp-stub-login"
 AUTH = os.environ.get("ACP_STUB_AUTH")
+AUTH_METHODS = {
+    "1": [{"id": "stub-login", "name": "Stub 登录", "description": "stand-in sign-in"}],
+    "terminal": [{"id": "stub-terminal", "name": "终端登录", "description": "stand-in sign-in in a terminal", "type": "terminal",
+                  "args": ["--login"], "env": [{"name": "ACP_STUB_LOGIN", "value": "1"}]}],
+}
 if "--login" in sys.argv:
     if os.environ.get("ACP_STUB_LOGIN") != "1":
         print("stub: sign-in needs ACP_STUB_LOGIN=1 from the sign-in method")
@@ -46,7 +51,7 @@ OPTIONS = {
     "mode": ("权限模式", "mode", ["ask", "auto"]),
 }
 sessions = {}
-authenticated = AUTH not in ("1", "terminal") or (AUTH == "terminal" and os.path.exists(MARKER))
+authenticated = AUTH not in AUTH_METHODS or (AUTH == "terminal" and os.path.exists(MARKER))
 next_id = [0]
 
 
@@ -165,10 +170,7 @@ def handle(message):
     global authenticated
     method, params, request_id = message.get("method"), message.get("params") or {}, message.get("id")
     if method == "initialize":
-        methods = [{"id": "stub-login", "name": "Stub 登录", "description": "stand-in sign-in"}] if AUTH == "1" else [
-            {"id": "stub-terminal", "name": "终端登录", "description": "stand-in sign-in in a terminal", "type": "terminal",
-             "args": ["--login"], "env": [{"name": "ACP_STUB_LOGIN", "value": "1"}]}] if AUTH == "terminal" else []
-        send({"id": request_id, "result": {"protocolVersion": 1, "authMethods": methods,
+        send({"id": request_id, "result": {"protocolVersion": 1, "authMethods": AUTH_METHODS.get(AUTH, []),
               "agentInfo": {"name": "acp-harness-stub", "version": "0.1.0"},
               "agentCapabilities": {"loadSession": False, "promptCapabilities": {"image": True}}}})
     elif method == "authenticate":
