@@ -224,8 +224,9 @@ internal sealed partial class LinuxPetWindow : Window
     private void Play(CompanionAnimationRule rule, string nextPhase, bool mirror = false)
     {
         if (closed) return;
-        // Any animation other than Startup ends the welcome greeting bubble.
-        if (phase == "Startup" && nextPhase != "Startup") EndWelcome();
+        // Any animation other than Startup ends the welcome greeting bubble and starts the wait
+        // for the first random event.
+        if (phase == "Startup" && nextPhase != "Startup") { EndWelcome(); nextEvent = DateTime.UtcNow.AddSeconds(Preferences.AnimationIntervalSeconds); }
         DiagnosticLog.Write(DiagnosticEvent.AnimationStart, nextPhase, animation: rule.Id);
         currentAction = rule.Id; phase = nextPhase;
         player.Play(Path.Combine(AppContext.BaseDirectory, "assets/fish", rule.File), mirror, Finished,

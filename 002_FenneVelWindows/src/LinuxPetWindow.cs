@@ -305,22 +305,24 @@ internal sealed partial class LinuxPetWindow : Window
       // Continuations run asynchronously, so a TrySetResult call from a button or token callback
       // does not run the awaiting code inline. Only the first result set counts.
       TaskCompletionSource<string?> completion = new(TaskCreationOptions.RunContinuationsAsynchronously);
-      using CancellationTokenRegistration cancel = token.Register(() => completion.TrySetResult(null));
       Window? dialog = null;
+      // Cancellation also closes the dialog, on the UI thread.
+      using CancellationTokenRegistration cancel = token.Register(() => { completion.TrySetResult(null); Dispatcher.UIThread.Post(Close); });
       StackPanel panel = new() { Spacing = 15 };
       panel.Children.Add(Paragraph(GenericHarnessOptions.PermissionText(request, newValue)));
       dialog = Dialog("请求权限", panel, 620, 480);
       WrapPanel actions = new();
+      // The result is set before Close, whose Closing handler would otherwise refuse first.
       actions.Children.Add(ActionButton("允许一次", () =>
       {
-        Close();
         // Integer proposals answer with the confirmed value, others with a fixed grant string.
         completion.TrySetResult(request.ProposedValue is int ? newValue : "allowed_once");
+        Close();
       }));
       actions.Children.Add(ActionButton("对本次聊天一直允许", () =>
       {
-        Close();
         completion.TrySetResult(request.ProposedValue is int ? newValue : "allowed_always");
+        Close();
       }));
       actions.Children.Add(ActionButton("拒绝", () => { Close(); completion.TrySetResult(null); }));
       panel.Children.Add(actions);
@@ -581,7 +583,7 @@ internal sealed partial class LinuxPetWindow : Window
     // shell parsing. Folder paths are opened the same way.
     ProcessStartInfo start = new() { FileName = "/usr/bin/xdg-open", UseShellExecute = false };
     start.ArgumentList.Add(url);
-    Process.Start(start);
+    Process.Start(start)?.Dispose();
   }
 
   private async Task InstallModel()

@@ -123,6 +123,11 @@ public sealed class AgentPetTests : IDisposable
         await Answer("Agent 请求权限", "一直允许");
         await pet.Until(() => Bubble == "鱼鱼听到了：今天好累", "the agent's say shows in the bubble", 30);
 
+        // The window's own permission prompt answers with the grant pressed.
+        Task<object?> asked = pet.Call("RequestAgentPermission", new AgentPermission { Title = "读取文件" }, CancellationToken.None);
+        await Answer("请求权限", "允许一次");
+        Assert.Equal("allowed_once", await asked);
+
         // A click becomes a turn when the agent asked for clicks.
         await pet.Ui(w => w.Preferences.AgentRespondToClick = true);
         Run("xdotool", $"mousemove {x} {y} click 1");

@@ -210,6 +210,13 @@ public sealed class PetWindowTests : IDisposable
         Assert.Equal(position, await pet.Ui(w => w.Position));
         // The new pet's greeting bubble is sized for its text.
         await pet.Until(() => Bubble.EndsWith("鱼鱼给主人请安啦~") && pet.Get<Window>("bubbleWindow") is { IsVisible: true, Bounds.Width: > 200 }, "the greeting shows");
+
+        // A click during the curtsey ends the start, and random events are due again.
+        Assert.Equal("Startup", await pet.Ui(_ => Phase));
+        PixelPoint fish = await At(320, 200);
+        Xdo($"mousemove {fish.X} {fish.Y} click 1");
+        await pet.Until(() => Phase == "Click", "a click during the curtsey plays");
+        Assert.True(await pet.Ui(_ => pet.Get<DateTime>("nextEvent") < DateTime.UtcNow.AddHours(1)));
     }
 
     [Fact]
@@ -337,6 +344,14 @@ public sealed class PetWindowTests : IDisposable
         await pet.Ui(_ => Press(Settings, "清空控制台"));
         Assert.DoesNotContain(DiagnosticLog.Snapshot(), entry => entry.Source == "log-page-test");
         await pet.Until(() => !editor.Text!.Contains("log-page-test"), "the page shows the emptied log", 5);
+
+        // The page's reloading stops once it is rendered again and once the window closes.
+        await pet.Ui(_ => Press(Settings, "日志控制台"));
+        TextBox again = await pet.Ui(_ => Page.OfType<TextBox>().Single());
+        await pet.Ui(_ => Settings.Close());
+        DiagnosticLog.Write(DiagnosticEvent.UiEvent, "log-page-test", "after-close");
+        await Task.Delay(1500);
+        Assert.DoesNotContain("after-close", await pet.Ui(_ => editor.Text + again.Text));
     }
 
     [Fact]
