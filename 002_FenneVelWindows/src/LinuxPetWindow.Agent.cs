@@ -128,8 +128,8 @@ internal sealed partial class LinuxPetWindow
 
         NativeMenu.SetMenu(tray, menu);
         tray.Clicked += (_, _) => RestorePet();
-        // Re-evaluated on each Opened, so both items are disabled while Puppet is set.
-        Opened += (_, _) => weather.IsEnabled = speech.IsEnabled = !Puppet;
+        // Re-evaluated each time the menu opens, so both items are disabled while Puppet is set.
+        menu.Opening += (_, _) => weather.IsEnabled = speech.IsEnabled = !Puppet;
         tray.IsVisible = true;
 
         DispatcherTimer status = new() { Interval = TimeSpan.FromSeconds(2) };

@@ -93,7 +93,7 @@ internal sealed partial class LinuxPetWindow
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open")
                     {
                         ArgumentList = { pet.agent.Workspaces.Current }
-                    });
+                    })?.Dispose();
                 }
             }
             catch (Exception error)

@@ -188,7 +188,7 @@ internal sealed partial class LinuxPetWindow
         window.Activated += (_, _) =>
         {
             text.Focus();
-            send.IsEnabled = false;
+            send.IsEnabled = agent?.Connected == true && !string.IsNullOrWhiteSpace(text.Text);
         };
         // Escape closes the panel. Ctrl+Enter with no other modifier sends. Plain Enter is left to
         // the TextBox.
