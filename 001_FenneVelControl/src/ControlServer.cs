@@ -269,6 +269,9 @@ public sealed class ControlServer : IDisposable
                 // Dispose has completed the channel and cancelled stop, which ends Write. Its
                 // failures are suppressed so they do not replace the reader's exception.
                 await writer.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+                // Both loops are done with stop; disposing it releases its registration on the
+                // server's lifetime token.
+                stop.Dispose();
             }
         }
 
