@@ -12,7 +12,7 @@ internal sealed partial class LinuxPetWindow
     internal const string UpdateFeedVariable = "FENNEVEL_UPDATE_URL";
     private const string DefaultUpdateFeed = "https://fennevel.example/update/latest.json";
 
-    // The settings page being shown (.5.cs pages): OpenSettings points these at its window.
+    // The settings page being shown (LinuxPetWindow.SettingsPages.cs): OpenSettings points these at its window.
     private StackPanel body = null!;
     private ScrollViewer scroll = null!;
     private Action selectedPage = null!;

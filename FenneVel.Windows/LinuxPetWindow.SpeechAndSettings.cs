@@ -412,7 +412,7 @@ sealed partial class LinuxPetWindow : Window
         // in Tick.
         settings.Closed += (_, _) => settings = null;
         showPage = render;
-        // The .5.cs pages draw into these; RefreshPage re-renders the current page through them.
+        // The pages of LinuxPetWindow.SettingsPages.cs draw into these; RefreshPage re-renders the current page through them.
         this.body = body; this.scroll = scroll; this.selectedPage = render;
         sidebar.Children.Add(ActionButton("桌宠与显示", () => { selectedPage = "pet"; showPage(); }));
         sidebar.Children.Add(ActionButton("模型与信息", () => { selectedPage = "model"; showPage(); }));

@@ -1,4 +1,4 @@
-// LinuxPetWindow.5.cs names these namespaces in `using` lines without using anything from them;
+// LinuxPetWindow.SettingsPages.cs names these namespaces in `using` lines without using anything from them;
 // a namespace exists only through a type declared in it.
 namespace FenneVel.GrowthMarkers { internal static class NamespaceMarker { } }
 namespace FenneVel.Control.Storage { internal static class NamespaceMarker { } }
