@@ -22,7 +22,7 @@ internal static class CompanionOcr
         string file = Path.Combine(Path.GetTempPath(), "fennevel-ocr-" + Guid.NewGuid().ToString("N") + ".png");
         try
         {
-            image.SaveJpeg(file);
+            image.SavePng(file);
             ProcessStartInfo info = new("tesseract") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var argument in new[] { file, "stdout", "-l", "chi_sim+eng", "tsv" }) info.ArgumentList.Add(argument);
             using var process = LinuxProcesses.Start(info);

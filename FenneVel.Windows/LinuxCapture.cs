@@ -62,6 +62,6 @@ namespace FenneVel.Windows
         /// Decodes everything after the first comma of the data URL; with no comma, the whole
         /// string is decoded.
         /// </summary>
-        internal void SaveJpeg(string path)=>File.WriteAllBytes(path,Convert.FromBase64String(DataUrl[(DataUrl.IndexOf(',') + 1)..]));
+        internal void SavePng(string path)=>File.WriteAllBytes(path,Convert.FromBase64String(DataUrl[(DataUrl.IndexOf(',') + 1)..]));
     }
 }
