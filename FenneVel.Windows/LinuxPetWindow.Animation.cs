@@ -62,7 +62,7 @@ internal sealed partial class LinuxPetWindow : Window
             DiagnosticLog.Write(DiagnosticEvent.AnimationFailed, status: "failed");
             if (phase == "Exit") CloseImmediately();
         };
-        bubbleText.FontFamily = new FontFamily("avares://FenneVel.Linux/Assets#LemiXiaoNaiPaoTi"); bubbleText.Foreground = Hair;
+        bubbleText.FontFamily = new FontFamily("avares://FenneVel.Linux/Assets#LemiXiaoNaiPaoTi"); bubbleText.Foreground = TextBrush;
         var close = new Button { Content = "×", Padding = new Thickness(3), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
             Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
         close.Click += (_, _) => { typing = false; bubbleWindow.Hide(); };

@@ -14,7 +14,7 @@ using Control = Avalonia.Controls.Control;
 
 sealed partial class LinuxPetWindow : Window
 {
-    private static readonly IBrush Hair = new SolidColorBrush(Color.FromRgb(80, 96, 152), 1);
+    private static readonly IBrush TextBrush = new SolidColorBrush(Color.FromRgb(80, 96, 152), 1);
     private async Task Tick()
     {
         // Checked again after the await, because TestCommands may close or exit the pet.
@@ -312,7 +312,7 @@ sealed partial class LinuxPetWindow : Window
     {
         var button = new Button() { Content = label, Padding = new Thickness(18, 9), CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 4, 10, 4) };
         button.Background = Brushes.White;
-        button.Foreground = Hair;
+        button.Foreground = TextBrush;
         button.BorderBrush = new SolidColorBrush(Color.FromRgb(222, 226, 237), 1);
         button.BorderThickness = new Thickness(1);
         button.Click += (_, _) => action();
