@@ -145,9 +145,9 @@ internal sealed partial class LinuxPetWindow
         // into a closed panel.
         EventHandler<PixelPointEventArgs> moved = (_, _) => PlaceDialog();
         EventHandler<AvaloniaPropertyChangedEventArgs> changed =
-            (_, event_) =>
+            (_, eventArgs) =>
             {
-                if (event_.Property == IsVisibleProperty || event_.Property == Layoutable.WidthProperty || event_.Property == Layoutable.HeightProperty)
+                if (eventArgs.Property == IsVisibleProperty || eventArgs.Property == Layoutable.WidthProperty || eventArgs.Property == Layoutable.HeightProperty)
                 {
                     PlaceDialog();
                 }
@@ -192,16 +192,16 @@ internal sealed partial class LinuxPetWindow
         };
         // Escape closes the panel. Ctrl+Enter with no other modifier sends. Plain Enter is left to
         // the TextBox.
-        text.KeyDown += (_, event_) =>
+        text.KeyDown += (_, eventArgs) =>
         {
-            if (event_.Key == Key.Escape)
+            if (eventArgs.Key == Key.Escape)
             {
-                event_.Handled = true;
+                eventArgs.Handled = true;
                 window.Close();
             }
-            else if (event_.Key == Key.Enter && event_.KeyModifiers == KeyModifiers.Control)
+            else if (eventArgs.Key == Key.Enter && eventArgs.KeyModifiers == KeyModifiers.Control)
             {
-                event_.Handled = true;
+                eventArgs.Handled = true;
                 Send();
             }
         };

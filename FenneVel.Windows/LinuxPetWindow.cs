@@ -142,25 +142,25 @@ internal sealed partial class LinuxPetWindow : Window
     };
     daily.Click += async (_, _) =>
     {
-      bool checked_ = daily.IsChecked == true;
+      bool isChecked = daily.IsChecked == true;
       // Puppet mode requires daily speech: turning daily off also turns puppet off.
-      if (puppet.IsChecked == true && !checked_) puppet.IsChecked = false;
+      if (puppet.IsChecked == true && !isChecked) puppet.IsChecked = false;
       await Preference(
-        () => Preferences.SetAgentDaily(checked_),
-        () => { speechVersion++; if (checked_) typing = false; TickAndAreaUpdate(); },
-        () => checked_ ? agent!.RefreshPuppetPlanAsync() : agent!.WakeAsync(default));
+        () => Preferences.SetAgentDaily(isChecked),
+        () => { speechVersion++; if (isChecked) typing = false; TickAndAreaUpdate(); },
+        () => isChecked ? agent!.RefreshPuppetPlanAsync() : agent!.WakeAsync(default));
     };
     puppet.Click += async (_, _) =>
     {
-      bool checked_ = puppet.IsChecked == true;
-      if (checked_ && !await Confirm(FenneVel.Control.ControlTools.BehaviorControlTitle, FenneVel.Control.ControlTools.PuppetWarning, "了解并开启")) { puppet.IsChecked = false; return; }
+      bool isChecked = puppet.IsChecked == true;
+      if (isChecked && !await Confirm(FenneVel.Control.ControlTools.BehaviorControlTitle, FenneVel.Control.ControlTools.PuppetWarning, "了解并开启")) { puppet.IsChecked = false; return; }
       // Turning puppet on forces daily speech on, keeping the same rule.
-      if (checked_) daily.IsChecked = true;
+      if (isChecked) daily.IsChecked = true;
       await Preference(
-        () => Preferences.SetPuppet(checked_),
+        () => Preferences.SetPuppet(isChecked),
         TickAndAreaUpdate,
-        () => checked_ ? agent!.RefreshPuppetPlanAsync() : Task.CompletedTask,
-        () => { if (!checked_) { agent!.ClearPuppetPlan(); nextEvent = NextEvent(); } });
+        () => isChecked ? agent!.RefreshPuppetPlanAsync() : Task.CompletedTask,
+        () => { if (!isChecked) { agent!.ClearPuppetPlan(); nextEvent = NextEvent(); } });
     };
     enabled.Click += async (_, _) =>
     {
@@ -344,9 +344,9 @@ internal sealed partial class LinuxPetWindow : Window
   {
     StackPanel panel = new() { Spacing = 15 };
     panel.Children.Add(Paragraph(error.Message));
-    Window close_window = Dialog(title, panel, 630, 460); panel.Children.Add(ActionButton("关闭", close_window.Close));
-    if (settings is { IsVisible: true }) close_window.Show(settings);
-    else close_window.Show();
+    Window errorDialog = Dialog(title, panel, 630, 460); panel.Children.Add(ActionButton("关闭", errorDialog.Close));
+    if (settings is { IsVisible: true }) errorDialog.Show(settings);
+    else errorDialog.Show();
   }
 
   private static async Task<string?> SelectAgentFolder(
