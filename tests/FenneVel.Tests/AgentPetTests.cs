@@ -9,7 +9,7 @@ using static FenneVel.Tests.McpToolTests;
 namespace FenneVel.Tests;
 
 /// <summary>
-/// Jobs 10–12 from the pet: the agent page, the chat panel and the agent's daily speech, puppet mode
+/// The agent from the pet's side: the agent page, the chat panel and the agent's daily speech, puppet mode
 /// and wakeups, with the ACP stand-in harness (stubs/acp-harness, run as "opencode") and the real bridge.
 /// </summary>
 [Collection("Pet")]

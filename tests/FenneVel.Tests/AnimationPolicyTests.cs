@@ -27,7 +27,7 @@ public sealed class AnimationPolicyTests
         string directory = Directory.CreateTempSubdirectory().FullName;
         try
         {
-            File.WriteAllLines(Path.Combine(directory, "actions.tsv"), [
+            File.WriteAllLines(Path.Combine(directory, CompanionAnimationPolicy.FileName), [
                 "action\tfile\tpool\tweight\tduration_seconds\tmove",
                 "a\ta.webm\tIdle\t3\t10\t-",
                 "b\tb.webm\tIdle\t1\t10\tRun",

@@ -8,7 +8,7 @@ using FenneVel.Windows;
 
 namespace FenneVel.Tests;
 
-/// <summary>Job 7: the model installer, downloading from a source served on 127.0.0.1.</summary>
+/// <summary>The model installer, downloading from a source served on 127.0.0.1.</summary>
 [Collection("Pet")]
 public sealed class InstallerTests : IDisposable
 {

@@ -10,7 +10,7 @@ using FenneVel.Windows;
 
 namespace FenneVel.Tests;
 
-/// <summary>Job 8: each MCP tool through the pet's own executor on the window's pipe, as an agent calls it.</summary>
+/// <summary>Each MCP tool through the pet's own executor on the window's pipe, as an agent calls it.</summary>
 [Collection("Pet")]
 public sealed class McpToolTests : IDisposable
 {

@@ -8,10 +8,10 @@ public sealed class NativeTests
     [Fact]
     public void InputRectangles_FollowOpaqueRuns_ScaledAndMirrored()
     {
-        // 4×2 mask: row 0 has pixels 1–2 opaque, row 1 only pixel 0; alpha 32 is below the threshold.
+        // 4×2 mask: row 0 has pixels 1–2 opaque, row 1 only pixel 0; alpha at the threshold is not opaque.
         byte[] mask = new byte[4 * 2 * 4];
         foreach (int pixel in new[] { 1, 2, 4 }) mask[pixel * 4 + 3] = 33;
-        mask[3 * 4 + 3] = 32;
+        mask[3 * 4 + 3] = CompanionNative.AlphaThreshold;
         var plain = CompanionNative.InputRectangles(mask, 4, 2, 2, false)
             .Select(r => (r.X, r.Y, r.Width, r.Height)).ToArray();
         Assert.Equal(new (short, short, ushort, ushort)[] { (2, 0, 4, 2), (0, 2, 2, 2) }, plain);

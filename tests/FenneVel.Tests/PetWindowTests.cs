@@ -14,7 +14,7 @@ using static FenneVel.Tests.McpToolTests;
 namespace FenneVel.Tests;
 
 /// <summary>
-/// Jobs 1–5 and 13–16 of the pet: the program's start, animation, pointer, close, the settings
+/// The pet: the program's start, animation, pointer, close, the settings
 /// window, autostart, update check, log page and test mode, on the X display in $DISPLAY.
 /// </summary>
 [Collection("Pet")]

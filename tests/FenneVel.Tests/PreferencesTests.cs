@@ -9,7 +9,7 @@ public sealed class PreferencesTests
     public void ReadSave_RoundTripsFromDefaults()
     {
         string directory = Directory.CreateTempSubdirectory().FullName;
-        string path = Path.Combine(directory, "preferences.json");
+        string path = Path.Combine(directory, CompanionPreferences.FileName);
         try
         {
             var preferences = CompanionPreferences.Read(path);

@@ -65,7 +65,7 @@ internal sealed class LocalWeb : IDisposable
     }
 }
 
-/// <summary>Job 6: the local model's speech, run by the pet with the runner stand-in.</summary>
+/// <summary>The local model's speech, run by the pet with the runner stand-in.</summary>
 [Collection("Pet")]
 public sealed class SpeechTests : IDisposable
 {
