@@ -220,7 +220,7 @@ internal sealed partial class LinuxPetWindow : Window
             DiagnosticEntry[] entries = DiagnosticLog.Snapshot();
             console.Text = string.Join(Environment.NewLine, entries.Select(entry => entry.ToString()));
             if (follow.IsChecked.GetValueOrDefault()) console.CaretIndex = console.Text.Length;
-            count.Text = $"{entries.Length} / 32768 条 · INFO / WARN · 自动刷新";
+            count.Text = $"{entries.Length} / {DiagnosticLog.Capacity} 条 · INFO / WARN · 自动刷新";
         }
 
         internal void OnRefreshTick(object? sender, EventArgs e) => RefreshLog();

@@ -514,7 +514,7 @@ internal sealed partial class LinuxPetWindow : Window
 
   private Action BuildLogConsole(StackPanel panel)
   {
-    panel.Children.Add(Paragraph($"本次运行的排障日志，保留最近{32768}条。记录操作、状态、耗时和错误码；不包含截图、OCR、聊天或提示词正文，目录已匿名化。"));
+    panel.Children.Add(Paragraph($"本次运行的排障日志，保留最近{FenneVel.Diagnostics.DiagnosticLog.Capacity}条。记录操作、状态、耗时和错误码；不包含截图、OCR、聊天或提示词正文，目录已匿名化。"));
     CheckBox follow = new() { Content = "自动滚动", IsChecked = true, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
     StackPanel actions = new() { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 12 };
     actions.Children.Add(ActionButton("保存为 TXT…", async () =>
