@@ -162,7 +162,7 @@ internal sealed class ProcessOwnership : IDisposable
         job = CreateJobObject(IntPtr.Zero, null);
         if (job == IntPtr.Zero) return;
         var limits = new ExtendedLimits();
-        limits.Basic.Flags = (uint)0x2000; // KILL_ON_JOB_CLOSE
+        limits.Basic.Flags = 0x2000; // KILL_ON_JOB_CLOSE
         if (!SetInformationJobObject(job, 9, ref limits, (uint)Marshal.SizeOf<ExtendedLimits>()) ||
             !AssignProcessToJobObject(job, process.Handle))
             Dispose();

@@ -227,14 +227,14 @@ public sealed class ControlServer : IDisposable
                         // arrives; the reader still buffers 4096 bytes underneath. End of stream
                         // ends the session.
                         if (await reader.ReadAsync(character.AsMemory(), stop.Token) == 0) return;
-                        int value = character[0];
+                        char value = character[0];
                         // A trailing '\r' stays in the line. JSON treats it as whitespace, so CRLF
                         // framing still parses.
                         if (value == '\n') break;
                         // A request is capped at 1,048,576 chars. The IOException leaves Run and
                         // is recorded by RunSession as the connection error.
                         if (line.Length >= 1024 * 1024) throw new IOException("MCP 请求过大。");
-                        line.Append((char)value);
+                        line.Append(value);
                     }
                     if (line.Length == 0) continue;
                     JsonElement request;

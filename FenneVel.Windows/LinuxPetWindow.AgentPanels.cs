@@ -207,7 +207,7 @@ internal sealed partial class LinuxPetWindow : Window
             }
             catch (Exception ex)
             {
-                DiagnosticLog.Write(DiagnosticEvent.LogExportFailed, null, null, null, null, null, null, ex);
+                DiagnosticLog.Write(DiagnosticEvent.LogExportFailed, exception: ex);
             }
         }
 

@@ -465,8 +465,7 @@ sealed partial class LinuxPetWindow : Window
                     Width = 722,
                     Child = editor
                 });
-                DispatcherTimer logRefresh = null!;
-                logRefresh = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+                DispatcherTimer logRefresh = new() { Interval = TimeSpan.FromSeconds(1) };
                 // ReferenceEquals works here only because selectedPage is only ever assigned
                 // string literals, which the runtime interns. The timer stops itself at the first
                 // tick after another page is chosen, and stops when its editor leaves the window
@@ -617,8 +616,7 @@ sealed partial class LinuxPetWindow : Window
         // Window and pointer origins are recorded in screen coordinates so the drag offset stays
         // correct as the window moves.
         dragging = true; dragged = false; moveRule = null; windowOrigin = Position;
-        var global = this.PointToScreen(point.Position);
-        dragOrigin = global;
+        dragOrigin = this.PointToScreen(point.Position);
         // Capture keeps move events coming when the pointer leaves the window.
         e.Pointer.Capture(this);
         e.Handled = true;
