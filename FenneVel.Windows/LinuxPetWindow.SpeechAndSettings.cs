@@ -466,12 +466,10 @@ sealed partial class LinuxPetWindow : Window
                     Child = editor
                 });
                 DispatcherTimer logRefresh = new() { Interval = TimeSpan.FromSeconds(1) };
-                // ReferenceEquals works here only because selectedPage is only ever assigned
-                // string literals, which the runtime interns. The timer stops itself at the first
-                // tick after another page is chosen, and stops when its editor leaves the window
-                // (the page is rendered again or the window closes); reopening the log page starts
-                // a new one.
-                logRefresh.Tick += (_, _) => { if (ReferenceEquals(selectedPage, "log")) reload(); else logRefresh.Stop(); };
+                // The timer stops itself at the first tick after another page is chosen, and stops
+                // when its editor leaves the window (the page is rendered again or the window
+                // closes); reopening the log page starts a new one.
+                logRefresh.Tick += (_, _) => { if (selectedPage == "log") reload(); else logRefresh.Stop(); };
                 editor.DetachedFromVisualTree += (_, _) => logRefresh.Stop();
                 logRefresh.Start();
                 body.Children.Add(new WrapPanel { Children =
