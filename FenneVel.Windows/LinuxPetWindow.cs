@@ -251,10 +251,10 @@ internal sealed partial class LinuxPetWindow : Window
 
 登录完成后回到本应用点击“重新检测”；鱼鱼把工作目录设为 {agent?.Workspaces.Current}。
 """));
-      Window close = Dialog("安装与登录说明", panel, 630, 430);
-      panel.Children.Add(ActionButton("关闭", close.Close));
+      Window dialog = Dialog("安装与登录说明", panel, 630, 430);
+      panel.Children.Add(ActionButton("关闭", dialog.Close));
       FenneVel.Diagnostics.FenneVelDiagnostics.Event("agent-instructions-opened", "linux-settings");
-      close.Show(settings ?? this);
+      dialog.Show(settings ?? this);
     }
     async Task Probe()
     {
